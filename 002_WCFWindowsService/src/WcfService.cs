@@ -39,13 +39,16 @@ namespace WCFWindowsService
                 Logger.Debug("Using log4net config file " + log4NetConfigFile);
                 Logger.Debug("Using config file " + configFile);
                 //Configure your config file if not done using app.config file
-                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                // Redirects appSettings to the shared file. Save writes that redirect into the
-                // executable's own config.
-                config.AppSettings.File = configFile;
-                config.Save(ConfigurationSaveMode.Modified);
-                // Drops the cached section so later AppSettings reads load the shared file.
-                ConfigurationManager.RefreshSection("appSettings");
+                if (File.Exists(configFile))
+                {
+                    var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                    // Redirects appSettings to the shared file, when it exists. Save writes that
+                    // redirect into the executable's own config.
+                    config.AppSettings.File = configFile;
+                    config.Save(ConfigurationSaveMode.Modified);
+                    // Drops the cached section so later AppSettings reads load the shared file.
+                    ConfigurationManager.RefreshSection("appSettings");
+                }
             }
             catch (Exception ex)
             {
