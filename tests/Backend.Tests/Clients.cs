@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Concurrent;
+using System.ServiceModel;
+using FentaVan.RDS.WCFInterface.Contracts;
+using FentaVan.RDS.WCFInterface.Contracts.Data;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Calls on net.tcp://localhost:7001/Publisher, each through a channel of its own, since the
+    /// server aborts a sender's channel a few seconds after each call.
+    /// </summary>
+    public static class Publisher
+    {
+        public static readonly NetTcpBinding Binding = new NetTcpBinding(SecurityMode.None);
+
+        public static T Call<T>(Func<IPublishingService, T> call)
+        {
+            var factory = new ChannelFactory<IPublishingService>(Binding, "net.tcp://localhost:7001/Publisher");
+            try
+            {
+                var result = call(factory.CreateChannel());
+                factory.Close();
+                return result;
+            }
+            finally
+            {
+                factory.Abort();
+            }
+        }
+
+        public static void Receive(string topicName, string messageTopic, string data)
+        {
+            Call(publisher =>
+            {
+                publisher.Receive(new MessageData { TopicName = messageTopic, Data = data }, topicName);
+                return true;
+            });
+        }
+    }
+
+    /// <summary>
+    /// A client of net.tcp://localhost:7002/Subscriber whose callback queues what it receives.
+    /// </summary>
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    public sealed class Subscriber : IPublishingService, IDisposable
+    {
+        private readonly BlockingCollection<Tuple<MessageData, string>> received = new BlockingCollection<Tuple<MessageData, string>>();
+        private readonly DuplexChannelFactory<ISubscriptionService> factory;
+
+        public Subscriber(string guid)
+        {
+            Guid = guid;
+            factory = new DuplexChannelFactory<ISubscriptionService>(new InstanceContext(this), Publisher.Binding, "net.tcp://localhost:7002/Subscriber");
+            Channel = factory.CreateChannel();
+        }
+
+        public ISubscriptionService Channel { get; }
+
+        public string Guid { get; }
+
+        /// <summary>
+        /// The next message and its topic name, or null when none comes within the given seconds.
+        /// </summary>
+        public Tuple<MessageData, string> Next(int seconds = 10)
+        {
+            received.TryTake(out var message, TimeSpan.FromSeconds(seconds));
+            return message;
+        }
+
+        public void Receive(MessageData message, string topicName)
+        {
+            received.Add(Tuple.Create(message, topicName));
+        }
+
+        public bool HasSubscriber(string topicName) => false;
+
+        public bool Ping() => true;
+
+        public ActionResult ReceiveWithAck(MessageData message, string topicName) => null;
+
+        public void Dispose()
+        {
+            factory.Abort();
+        }
+    }
+}
