@@ -2,6 +2,11 @@ namespace FentaVan.RDS.WCFServices.Database.Data
 {
     public class DeviceInfo
     {
+        public DeviceInfo(string id)
+        {
+            Id = id;
+        }
+
         public string Id { get; }
 
         #region Equals
