@@ -48,16 +48,15 @@ namespace Backend.Tests
         private readonly BlockingCollection<Tuple<MessageData, string>> received = new BlockingCollection<Tuple<MessageData, string>>();
         private readonly DuplexChannelFactory<ISubscriptionService> factory;
 
-        public Subscriber(string guid)
+        public Subscriber()
         {
-            Guid = guid;
             factory = new DuplexChannelFactory<ISubscriptionService>(new InstanceContext(this), Publisher.Binding, "net.tcp://localhost:7002/Subscriber");
             Channel = factory.CreateChannel();
         }
 
         public ISubscriptionService Channel { get; }
 
-        public string Guid { get; }
+        public string Guid { get; } = System.Guid.NewGuid().ToString();
 
         /// <summary>
         /// The next message and its topic name, or null when none comes within the given seconds.

@@ -79,7 +79,7 @@ namespace Backend.Tests
 
         private static MessageData Request(string messageTopic, string data)
         {
-            using (var subscriber = new Subscriber("releases-" + messageTopic))
+            using (var subscriber = new Subscriber())
             {
                 subscriber.Channel.Subscribe("ResponseDeviceReporter");
                 Publisher.Receive("DeviceReporter", messageTopic, data);

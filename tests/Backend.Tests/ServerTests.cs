@@ -21,7 +21,7 @@ namespace Backend.Tests
             Assert.Contains("Server started.", server.Output);
             Assert.True(Publisher.Call(publisher => publisher.Ping()));
             Assert.Equal("PublishingService", Publisher.Call(publisher => publisher.Guid));
-            using (var subscriber = new Subscriber("ping"))
+            using (var subscriber = new Subscriber())
             {
                 Assert.True(subscriber.Channel.Ping());
             }

@@ -16,9 +16,9 @@ namespace Backend.Tests
         [Fact]
         public void SubscribersOfATopicGetItsMessagesUntilTheyUnsubscribe()
         {
-            using (var first = new Subscriber("relay-1"))
-            using (var second = new Subscriber("relay-2"))
-            using (var other = new Subscriber("relay-3"))
+            using (var first = new Subscriber())
+            using (var second = new Subscriber())
+            using (var other = new Subscriber())
             {
                 first.Channel.Subscribe("Relay");
                 first.Channel.Subscribe("Relay");
@@ -38,9 +38,9 @@ namespace Backend.Tests
                 Assert.Null(first.Next(1));
                 Assert.Null(other.Next(1));
 
-                other.Channel.UnSubscribe("Relay", "relay-1");
+                other.Channel.UnSubscribe("Relay", first.Guid);
                 Assert.True(Publisher.Call(publisher => publisher.HasSubscriber("Relay")));
-                other.Channel.UnSubscribe("Relay", "relay-2");
+                other.Channel.UnSubscribe("Relay", second.Guid);
                 Assert.False(Publisher.Call(publisher => publisher.HasSubscriber("Relay")));
             }
         }
@@ -48,7 +48,7 @@ namespace Backend.Tests
         [Fact]
         public void SubscribersAreDroppedWhenTheirCallbackFailsOrTheyLapse()
         {
-            using (var failing = new Subscriber("failing"))
+            using (var failing = new Subscriber())
             {
                 failing.Channel.Subscribe("Failing");
                 failing.Dispose();
@@ -57,7 +57,7 @@ namespace Backend.Tests
                 Assert.False(Publisher.Call(publisher => publisher.HasSubscriber("Failing")));
             }
 
-            using (var lapsing = new Subscriber("lapsing"))
+            using (var lapsing = new Subscriber())
             {
                 lapsing.Channel.Subscribe("Lapse");
                 Thread.Sleep(11000);
@@ -73,7 +73,7 @@ namespace Backend.Tests
         [Fact]
         public void DeviceStateIsRelayedAndItsIdRead()
         {
-            using (var subscriber = new Subscriber("device-state"))
+            using (var subscriber = new Subscriber())
             {
                 subscriber.Channel.Subscribe("DeviceStateReceiver");
 

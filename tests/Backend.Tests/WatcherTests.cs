@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Backend.Tests
+{
+    [Collection("console server")]
+    public class WatcherTests
+    {
+        [Fact]
+        public void WatcherReportSaysWhichUpstreamUrlAnswers()
+        {
+            using (new ProgramProcess("mono", Path.Combine(ProgramProcess.Bin, "UpstreamWatcher.exe")))
+            using (Serve(ProgramProcess.Setting("ContentDeliveryNetworkURL")))
+            {
+                ProgramProcess.WaitForPorts(true, 8020);
+                Assert.Equal(new[] { "false", "true", "false" }, Report());
+
+                using (Serve(ProgramProcess.Setting("XentryUpdateServiceURL")))
+                {
+                    Assert.Equal(new[] { "true", "true", "true" }, Report());
+                }
+            }
+        }
+
+        [Fact]
+        public void WatcherReportIsAllFalseWhenTheWatcherCannotBeReached()
+        {
+            ProgramProcess.WaitForPorts(false, 8020);
+            Assert.Equal(new[] { "false", "false", "false" }, Report());
+        }
+
+        /// <summary>
+        /// The overall result, then each WatchResult's result, as sent to ResponseWatcherService.
+        /// </summary>
+        private static string[] Report()
+        {
+            using (var subscriber = new Subscriber())
+            {
+                subscriber.Channel.Subscribe("ResponseWatcherService");
+                Publisher.Receive("WatcherService", "RequestWatcherService", "");
+                var response = subscriber.Next(30);
+                Assert.Equal("ResponseWatcherService", response.Item2);
+                Assert.Equal("WatcherResults", response.Item1.TopicName);
+                var results = XDocument.Parse(response.Item1.Data).Root;
+                return new[] { (string)results.Attribute("overallResult") }
+                    .Concat(results.Elements("WatchResult").Select(result => (string)result.Attribute("result"))).ToArray();
+            }
+        }
+
+        private static IDisposable Serve(string prefix)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        listener.GetContext().Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                }
+            });
+            return listener;
+        }
+    }
+}
