@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -14,10 +12,9 @@ namespace Backend.Tests
         [Fact]
         public void WatcherReportSaysWhichUpstreamUrlAnswers()
         {
-            using (new ProgramProcess("mono", Path.Combine(ProgramProcess.Bin, "UpstreamWatcher.exe")))
+            using (Serve("http://localhost:8020/"))
             using (Serve(ProgramProcess.Setting("ContentDeliveryNetworkURL")))
             {
-                ProgramProcess.WaitForPorts(true, 8020);
                 Assert.Equal(new[] { "false", "true", "false" }, Report());
 
                 using (Serve(ProgramProcess.Setting("XentryUpdateServiceURL")))
@@ -52,26 +49,14 @@ namespace Backend.Tests
             }
         }
 
-        private static IDisposable Serve(string prefix)
+        /// <summary>
+        /// Serves the URL with another instance of the stand-in, which answers any request.
+        /// </summary>
+        private static ProgramProcess Serve(string url)
         {
-            var listener = new HttpListener();
-            listener.Prefixes.Add(prefix);
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        listener.GetContext().Response.Close();
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
-                }
-            });
-            return listener;
+            var server = new ProgramProcess("mono", Path.Combine(ProgramProcess.Bin, "UpstreamWatcher.exe") + " " + url);
+            ProgramProcess.WaitForPorts(true, new Uri(url).Port);
+            return server;
         }
     }
 }
