@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using FentaVan.RDS.WCFInterface.Contracts;
 using FentaVan.RDS.WCFInterface.Contracts.Data;
 
@@ -16,16 +17,40 @@ namespace Backend.Tests
 
         public static T Call<T>(Func<IPublishingService, T> call)
         {
-            var factory = new ChannelFactory<IPublishingService>(Binding, "net.tcp://localhost:7001/Publisher");
+            var channel = Open(() => new ChannelFactory<IPublishingService>(Binding, "net.tcp://localhost:7001/Publisher"), out var factory);
             try
             {
-                var result = call(factory.CreateChannel());
+                var result = call(channel);
                 factory.Close();
                 return result;
             }
             finally
             {
                 factory.Abort();
+            }
+        }
+
+        /// <summary>
+        /// Opens a channel of a new factory. Mono's net.tcp listener now and then misses the signal
+        /// for a new connection and leaves it unread until another one comes, and Mono's client
+        /// waits for the listener's answer without a timeout: so a channel that is not open after
+        /// ten seconds is dropped and made anew, three times at most.
+        /// </summary>
+        public static TChannel Open<TChannel>(Func<ChannelFactory<TChannel>> newFactory, out ChannelFactory<TChannel> factory)
+        {
+            for (var attempt = 1; ; attempt++)
+            {
+                factory = newFactory();
+                var channel = factory.CreateChannel();
+                if (Task.Run(() => ((IClientChannel)channel).Open()).Wait(TimeSpan.FromSeconds(10)))
+                {
+                    return channel;
+                }
+                factory.Abort();
+                if (attempt == 3)
+                {
+                    throw new TimeoutException("The channel did not open.");
+                }
             }
         }
 
@@ -46,12 +71,11 @@ namespace Backend.Tests
     public sealed class Subscriber : IPublishingService, IDisposable
     {
         private readonly BlockingCollection<Tuple<MessageData, string>> received = new BlockingCollection<Tuple<MessageData, string>>();
-        private readonly DuplexChannelFactory<ISubscriptionService> factory;
+        private readonly ChannelFactory<ISubscriptionService> factory;
 
         public Subscriber()
         {
-            factory = new DuplexChannelFactory<ISubscriptionService>(new InstanceContext(this), Publisher.Binding, "net.tcp://localhost:7002/Subscriber");
-            Channel = factory.CreateChannel();
+            Channel = Publisher.Open(() => new DuplexChannelFactory<ISubscriptionService>(new InstanceContext(this), Publisher.Binding, "net.tcp://localhost:7002/Subscriber"), out factory);
         }
 
         public ISubscriptionService Channel { get; }
