@@ -25,10 +25,16 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void WatcherReportIsAllFalseWhenTheWatcherCannotBeReached()
+        public void WatcherReportIsAllFalseWhenTheWatcherCannotBeReachedOrAnswersNoJson()
         {
             ProgramProcess.WaitForPorts(false, 8020);
             Assert.Equal(new[] { "false", "false", "false" }, Report());
+
+            // Port 8020 served without the API's path: the answer is an HTML error page.
+            using (Serve("http://localhost:8020/other/"))
+            {
+                Assert.Equal(new[] { "false", "false", "false" }, Report());
+            }
         }
 
         /// <summary>

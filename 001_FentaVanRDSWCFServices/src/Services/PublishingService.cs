@@ -216,7 +216,7 @@ namespace FentaVan.RDS.WCFServices.Services
                     xusUp = (bool)json.SelectToken(TokenString(_xusUrl));
                 }
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex is AggregateException)
+            catch (Exception ex) when (ex is HttpRequestException || ex is AggregateException || ex is JsonException || ex is ArgumentException)
             {
                 cdnUp = false;
                 xusUp = false;
