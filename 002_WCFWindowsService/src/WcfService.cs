@@ -71,8 +71,9 @@ namespace WCFWindowsService
                 Logger.Error(ex.Message);
                 Logger.Error(ex.InnerException?.Message);
                 // The server is null if its constructor threw. Otherwise the partly started server
-                // is closed.
+                // is closed, and the start fails.
                 server?.Close();
+                throw;
             }
         }
 

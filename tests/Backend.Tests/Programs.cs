@@ -44,6 +44,11 @@ namespace Backend.Tests
             get { lock (output) return output.ToString(); }
         }
 
+        public bool WaitForExit(int seconds)
+        {
+            return process.WaitForExit(seconds * 1000);
+        }
+
         public static string Setting(string key)
         {
             var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(Bin, "FentaVan.RDS.WCFServices.exe.config") };

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace Backend.Tests
@@ -25,6 +27,24 @@ namespace Backend.Tests
 
                 ProgramProcess.WaitForPorts(false, 7001, 7002);
                 Assert.EndsWith("Server closed", File.ReadAllText(Path.Combine(ProgramProcess.Root, "xuslight_wcf.log")).TrimEnd());
+            }
+        }
+
+        [Fact]
+        public void ServiceStartFailsWhenThePublisherPortIsTaken()
+        {
+            var listener = new TcpListener(IPAddress.Any, 7001);
+            listener.Start();
+            try
+            {
+                using (var service = new ProgramProcess("mono-service", $"--no-daemon -l:{Path.Combine(Path.GetTempPath(), "WCFWindowsService.taken.lock")} {Path.Combine(ProgramProcess.Bin, "WCFWindowsService.exe")}"))
+                {
+                    Assert.True(service.WaitForExit(30), "the service runs with no server listening");
+                }
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }
