@@ -36,7 +36,7 @@ namespace FentaVan.RDS.WCFServices.Server
                     return;
                 }
                 var appPath = Path.GetDirectoryName(entryAssemblyLocation);
-                var congistFilePath = appPath + @"\..\..\config\WCFServices.config";
+                var configFilePath = appPath + @"\..\..\config\WCFServices.config";
                 var log4NetConfigFile = appPath + @"\..\..\config\WCF_Log4Net.config";
                 if (File.Exists(log4NetConfigFile))
                 {
@@ -48,21 +48,21 @@ namespace FentaVan.RDS.WCFServices.Server
                     Logger.Warn($"Config file {log4NetConfigFile} not found");
                 }
 
-                if (File.Exists(congistFilePath))
+                if (File.Exists(configFilePath))
                 {
                     // set config path
                     var exeConf = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                    exeConf.AppSettings.File = congistFilePath;
+                    exeConf.AppSettings.File = configFilePath;
                     exeConf.Save(ConfigurationSaveMode.Modified);
                     ConfigurationManager.RefreshSection("appSettings");
-                    Logger.Debug($"Using config file {congistFilePath}");
+                    Logger.Debug($"Using config file {configFilePath}");
                 }
                 else
                 {
-                    Logger.Warn($"Config file {congistFilePath} not found");
+                    Logger.Warn($"Config file {configFilePath} not found");
                 }
 
-                WriteLogHeader(log4NetConfigFile, congistFilePath);
+                WriteLogHeader(log4NetConfigFile, configFilePath);
             }
             catch (Exception ex)
             {
