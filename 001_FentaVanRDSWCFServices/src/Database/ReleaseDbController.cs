@@ -173,7 +173,7 @@ namespace FentaVan.RDS.WCFServices.Database
                     {
                         string serverHostname = NetworkInfo.ServerHostname(checkWorkGroup: true,
                             defaultAdapterXpath: "DownloadNetworkAdapter",
-                            defaultHostnameXapth: "Hostname"
+                            defaultHostnameXpath: "Hostname"
                         );
                         downloadUriPrefix = "http://" + serverHostname + "/";
                     }

@@ -13,9 +13,9 @@ namespace FentaVan.RDS.Utils.Network
         /// the host name setting wins; else the first IPv4 address of the adapter that the adapter
         /// setting names; else the machine's name, with its domain when checkWorkGroup is set.
         /// </summary>
-        public static string ServerHostname(bool checkWorkGroup, string defaultAdapterXpath, string defaultHostnameXapth)
+        public static string ServerHostname(bool checkWorkGroup, string defaultAdapterXpath, string defaultHostnameXpath)
         {
-            var hostname = ConfigurationManager.AppSettings[defaultHostnameXapth];
+            var hostname = ConfigurationManager.AppSettings[defaultHostnameXpath];
             if (!string.IsNullOrWhiteSpace(hostname))
             {
                 return hostname.Trim();
