@@ -194,15 +194,15 @@ namespace FentaVan.RDS.WCFServices.Database
 
                 // Spaces and both slash kinds are trimmed so exactly one separator joins the
                 // parts.
-                char[] charsTotrim = { ' ', '/', '\\' };
+                char[] charsToTrim = { ' ', '/', '\\' };
 
-                localUrl = localUrl.Trim(charsTotrim);
+                localUrl = localUrl.Trim(charsToTrim);
                 if (localUrl.Length > 0)
                 {
                     localUrl += "/";
                 }
 
-                downloadPath = downloadPath.Trim(charsTotrim);
+                downloadPath = downloadPath.Trim(charsToTrim);
 
                 return (downloadUriPrefix + localUrl + downloadPath).Replace('\\', '/');
             }

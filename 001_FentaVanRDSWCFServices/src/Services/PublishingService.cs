@@ -237,9 +237,9 @@ namespace FentaVan.RDS.WCFServices.Services
             _cdnUrl = exeConf.AppSettings?.Settings["ContentDeliveryNetworkURL"]?.Value ?? "";
             _xusUrl = exeConf.AppSettings?.Settings["XentryUpdateServiceURL"]?.Value ?? "";
 
-            var watcherB = exeConf.AppSettings?.Settings["UpstreamWatcherService"]?.Value ?? "http://127.0.0.1:8020";
+            var watcherBaseUrl = exeConf.AppSettings?.Settings["UpstreamWatcherService"]?.Value ?? "http://127.0.0.1:8020";
             var timeout = Convert.ToInt32(exeConf.AppSettings?.Settings["UpstreamWatcherTimeout"]?.Value ?? "10");
-            _watcherUrl = watcherB + "/api/v1/isUp";
+            _watcherUrl = watcherBaseUrl + "/api/v1/isUp";
 
             Watcher.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             Watcher.Timeout = TimeSpan.FromSeconds(timeout);
