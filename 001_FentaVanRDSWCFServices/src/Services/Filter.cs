@@ -40,8 +40,7 @@ namespace FentaVan.RDS.WCFServices.Services
         {
             lock (Locker)
             {
-                bool hasSubscriber = SubscribersList.ContainsKey(topicName);
-                return hasSubscriber;
+                return SubscribersList.ContainsKey(topicName);
             }
         }
 
@@ -76,9 +75,7 @@ namespace FentaVan.RDS.WCFServices.Services
                 }
                 foreach (var element in SubscribersList[topicName])
                 {
-                    var service = element.Value;
-                    var guid = element.Key;
-                    listOfServices[guid] = service.Service;
+                    listOfServices[element.Key] = element.Value.Service;
                 }
                 return listOfServices;
             }
@@ -103,13 +100,13 @@ namespace FentaVan.RDS.WCFServices.Services
                     return;
                 }
 
-                var service = new Dictionary<string, PublishingService>
+                var servicesForTopic = new Dictionary<string, PublishingService>
                 {
                     {guid, new PublishingService { Service = subscriberCallbackReference, TimeStamp = DateTime.Now, Channel = channel }}
                 };
                 // A topic exists only while it has at least one subscriber; RemoveSubscriber
                 // deletes the topic when its last entry goes.
-                SubscribersList.Add(topicName, service);
+                SubscribersList.Add(topicName, servicesForTopic);
                 Logger.Info("Added subscriber " + guid + " for topic: " + topicName + ".");
             }
         }
@@ -163,16 +160,14 @@ namespace FentaVan.RDS.WCFServices.Services
 
             lock (Locker)
             {
-                foreach (var KeyValueSubscribers in SubscribersList)
+                foreach (var topic in SubscribersList)
                 {
-                    var topicName = KeyValueSubscribers.Key;
-                    var subscribers = KeyValueSubscribers.Value;
+                    var topicName = topic.Key;
+                    var subscribers = topic.Value;
                     removeList.AddRange(
                         subscribers
-                            .Select(servicePair => new { servicePair, guid = servicePair.Key })
-                            .Select(e => new {e, service = e.servicePair.Value})
-                            .Where(e => DateTime.Now - e.service.TimeStamp > TimeSpan.FromSeconds(10))
-                            .Select(e => new Tuple<string, string>(topicName, e.e.guid)));
+                            .Where(servicePair => DateTime.Now - servicePair.Value.TimeStamp > TimeSpan.FromSeconds(10))
+                            .Select(servicePair => new Tuple<string, string>(topicName, servicePair.Key)));
                 }
             }
 
