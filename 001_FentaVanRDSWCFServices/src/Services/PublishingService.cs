@@ -85,8 +85,7 @@ namespace FentaVan.RDS.WCFServices.Services
                     case "RequestCompleteTasksV2" when topicName == "DeviceReporter":
                         topicName = "ResponseDeviceReporter";
                         var req = JsonConvert.DeserializeObject<DeviceRequest>(message.Data);
-                        var appType = req.AppType;
-                        message.Data = JsonConvert.SerializeObject(Releases.GetAllReleasesV2(appType));
+                        message.Data = JsonConvert.SerializeObject(Releases.GetAllReleasesV2(req.AppType));
                         break;
 
                     case "RequestWatcherService" when topicName == "WatcherService":
@@ -179,8 +178,7 @@ namespace FentaVan.RDS.WCFServices.Services
                 {
                     topicName = "ResponseDeviceReporter";
                     var req = JsonConvert.DeserializeObject<DeviceRequest>(message.Data);
-                    var appType = req.AppType;
-                    message.Data = JsonConvert.SerializeObject(Releases.GetAllReleasesV2(appType));
+                    message.Data = JsonConvert.SerializeObject(Releases.GetAllReleasesV2(req.AppType));
                 }
 
                 return new ActionResult(EResultState.Okay, message.Data); 

@@ -23,7 +23,7 @@ namespace FentaVan.RDS.WCFServices.Services
         {
             try
             {
-                var channel = OperationContext.Current.Channel as IContextChannel;
+                var channel = OperationContext.Current.Channel;
                 // The call is given up to 60000 ms here, while Unsubscribe and Ping use 5000 ms.
                 CommunicationServer.CloseSender(channel, 60000);
 
@@ -56,7 +56,7 @@ namespace FentaVan.RDS.WCFServices.Services
         {
             try
             {
-                var channel = OperationContext.Current.Channel as IContextChannel;
+                var channel = OperationContext.Current.Channel;
                 CommunicationServer.CloseSender(channel, 5000);
                 // A topic or Guid that is not registered is ignored.
                 Filter.RemoveSubscriber(topicName, guid);
@@ -72,7 +72,7 @@ namespace FentaVan.RDS.WCFServices.Services
 
         public bool Ping()
         {
-            var channel = OperationContext.Current.Channel as IContextChannel;
+            var channel = OperationContext.Current.Channel;
             CommunicationServer.CloseSender(channel, 5000);
             Logger.Debug($"Got ping request from {channel.RemoteAddress}.");
             return true;
