@@ -219,7 +219,7 @@ namespace FentaVan.RDS.WCFServices.Database
         /// </summary>
         static EReleaseState GetReleaseState(string status)
         {
-            Dictionary<string, EReleaseState> stateMappingArray = new Dictionary<string, EReleaseState>
+            Dictionary<string, EReleaseState> stateMapping = new Dictionary<string, EReleaseState>
             {
                 {"WITHDRAWN", EReleaseState.Withdrawn},
                 {"READY_TO_DOWNLOAD", EReleaseState.ReadyToDownload},
@@ -227,9 +227,9 @@ namespace FentaVan.RDS.WCFServices.Database
                 {"DELETE", EReleaseState.Delete}
             };
 
-            if (stateMappingArray.ContainsKey(status))
+            if (stateMapping.ContainsKey(status))
             {
-                return stateMappingArray[status];
+                return stateMapping[status];
             }
             throw new ArgumentException("Could not find ReleaseState for " + status);
         }

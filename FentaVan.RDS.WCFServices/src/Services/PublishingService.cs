@@ -205,10 +205,10 @@ namespace FentaVan.RDS.WCFServices.Services
                     var response = Watcher.PostAsync(_watcherUrl, content);
                     response.Wait();
 
-                    var rcontent = response.Result.Content.ReadAsStringAsync();
-                    rcontent.Wait();
+                    var responseContent = response.Result.Content.ReadAsStringAsync();
+                    responseContent.Wait();
 
-                    var json = JObject.Parse(rcontent.Result);
+                    var json = JObject.Parse(responseContent.Result);
 
                     cdnUp = (bool)json.SelectToken(TokenString(_cdnUrl));
                     xusUp = (bool)json.SelectToken(TokenString(_xusUrl));
